@@ -1,5 +1,3 @@
-using TouchBridge;
-
 namespace TouchBridge.Tests;
 
 public class SendInputSinkTests
