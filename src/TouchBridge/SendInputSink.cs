@@ -45,19 +45,19 @@ public sealed class SendInputSink : IInputSink, IDisposable
             _hasBaseline = true;
         }
 
-        int dax = p.AccX - _lastAccX;
-        int day = p.AccY - _lastAccY;
+        int dxSub = p.AccX - _lastAccX;
+        int dySub = p.AccY - _lastAccY;
         _lastAccX = p.AccX;
         _lastAccY = p.AccY;
 
         if (_motionResampler is not null && p.SmoothingLevel > 0)
         {
-            _motionResampler.Enqueue(dax, day, p.SmoothingLevel);
+            _motionResampler.Enqueue(dxSub, dySub, p.SmoothingLevel);
         }
         else
         {
-            _pendingX += dax;
-            _pendingY += day;
+            _pendingX += dxSub;
+            _pendingY += dySub;
             // Integer division truncates toward zero and the remainder stays in _pendingX. So 300
             // gives 1 count with 44 left, and -300 gives -1 with -44 left, and the next packet
             // loses nothing.
