@@ -78,7 +78,7 @@ public sealed class SendInputSink : IInputSink, IDisposable
                 int n = 0;
                 for (int bit = 0; bit < 32; bit++)
                 {
-                    uint mask = (uint)(1 << bit);
+                    uint mask = 1u << bit;
                     if ((changed & mask) == 0) continue;
                     bool down = (p.Buttons & mask) != 0;
                     AddAction(ref n, (Action)bit, down);
