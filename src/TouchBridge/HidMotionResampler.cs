@@ -149,11 +149,11 @@ internal sealed class MotionFilter
     {
         // Truncating toward zero keeps the sign of the remainder, so -300 gives -1 with -44
         // carried over.
-        long whole = _fractionX / 256L;
+        long xWhole = _fractionX / 256L;
         long yWhole = _fractionY / 256L;
-        _fractionX -= whole * 256L;
+        _fractionX -= xWhole * 256L;
         _fractionY -= yWhole * 256L;
-        return new MotionStep((int)whole, (int)yWhole);
+        return new MotionStep((int)xWhole, (int)yWhole);
     }
 }
 
