@@ -57,7 +57,7 @@ internal sealed class MotionFilter
     private long _fractionX;
     private long _fractionY;
     private int _level;
-    private double _fraction = 1.0;
+    private double _tickFraction = 1.0;
 
     public bool HasPending
     {
@@ -83,7 +83,7 @@ internal sealed class MotionFilter
             // Skipping an unchanged level avoids recomputing the exponential on every packet.
             if (level == _level) return;
             _level = level;
-            _fraction = MotionSmoothing.TickFraction(level);
+            _tickFraction = MotionSmoothing.TickFraction(level);
         }
     }
 
@@ -139,7 +139,7 @@ internal sealed class MotionFilter
         if (pending == 0) return 0;
         // Exponential nearest-step delivery. When rounding would give zero,
         // the whole remainder is delivered, so the total is never truncated.
-        long preferred = (long)Math.Round(pending * _fraction);
+        long preferred = (long)Math.Round(pending * _tickFraction);
         // Rounding a small remainder could give 0 forever, for example 3 × 0.118. Releasing all of
         // it ends the tail instead.
         return preferred != 0 ? preferred : pending;
